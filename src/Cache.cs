@@ -283,11 +283,9 @@ public sealed class Cache<TValue> where TValue : class
             return entry.Value;
         }
 
-        var keyString = key.ToString();
-
         // The string overload looks the key up again, which covers an insert made by another
         // thread since the span lookup.
-        return GetOrCreate(keyString, create, state);
+        return GetOrCreate(key.ToString(), create, state);
     }
 
     /// <summary>
